@@ -71,15 +71,16 @@ namespace EvvaRo.Utilities
             {
                 if (index == -1)
                 {
-                    if (search != null) ret.AddRange(read);
+                    if (search != null) ret.AddRange(search);
                     readcount = this.BlockingRead(read, 0, read.Length);
-                    search = new List<byte>(read);
-                    index = 0;
+                    search = new List<byte>(new ArraySegment<byte>(read, 0, readcount));
                 }
                 else if (index > searchlimit)
                 {
                     ret.AddRange(search.GetRange(0, searchlimit));
                     search.RemoveRange(0, searchlimit);
+                    readcount = this.BlockingRead(read, 0, searchlimit);
+                    search.AddRange(new ArraySegment<byte>(read, 0, readcount));
                     index = 0;
                 }
                 else
@@ -91,7 +92,7 @@ namespace EvvaRo.Utilities
                         break;
                     }
                 }
-                index = search.FindIndex(index + 1, searchlimit - index - 1, what => what == searcharray[0]); //+1 to not look in the same spot twice. -1 because the index is zero-based
+                index = search.FindIndex(index + 1, search.Count - index - 1, what => what == searcharray[0]); //+1 to not look in the same spot twice. -1 because the index is zero-based
             }
             //check if there's a trailing \n and \r
             if (ret[ret.Count - 1] == 10/*\n*/)

@@ -74,6 +74,17 @@ namespace Tests{
 			}
 		}
 
+		/// <summary>
+		/// Pads a jpeg to length bytes with a comment segment after its start marker
+		/// </summary>
+		private static byte[] Pad(byte[] jpeg,int length){
+			int n=length-jpeg.Length;
+			byte[] ret=new byte[length];
+			Array.Copy(new byte[]{0xFF,0xD8,0xFF,0xFE,(byte)((n-2)>>8),(byte)(n-2)},ret,6);
+			Array.Copy(jpeg,2,ret,n+2,jpeg.Length-2);
+			return ret;
+		}
+
 		private static void WaitFor(Func<bool> condition){
 			Assert.True(SpinWait.SpinUntil(condition,10000),"timed out");
 		}
@@ -98,6 +109,20 @@ namespace Tests{
 			mjpeg.Stop();
 			Assert.Equal(Sizes(64,48,32,24,16,12),frames);
 			Assert.Same(state,seen);
+			Assert.Empty(errors);
+		}
+
+		[Fact]
+		public void FramesWithoutContentLengthArriveWhenABoundaryStartsAtABlockEdge(){
+			//the reader searches blocks of 1024 bytes: these boundaries start at the first byte of the second block and in the last bytes of the first
+			Mjpeg mjpeg=Serve((ctx,n)=>{
+				Send(ctx,false,Jpeg(64,48),Pad(Jpeg(32,24),1022),Jpeg(16,12),Pad(Jpeg(48,36),1015),Jpeg(16,12),Jpeg(8,6));
+				Thread.Sleep(Timeout.Infinite);
+			});
+			mjpeg.Start();
+			WaitFor(()=>frames.Count>=5);
+			mjpeg.Stop();
+			Assert.Equal(Sizes(64,48,32,24,16,12,48,36,16,12),frames);
 			Assert.Empty(errors);
 		}
 
