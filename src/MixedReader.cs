@@ -73,6 +73,7 @@ namespace EvvaRo.Utilities
                 {
                     if (search != null) ret.AddRange(search);
                     readcount = this.BlockingRead(read, 0, read.Length);
+                    if (readcount == 0) throw new EndOfStreamException("The stream ended before " + delimiter + ".");
                     search = new List<byte>(new ArraySegment<byte>(read, 0, readcount));
                 }
                 else if (index > searchlimit)
@@ -80,6 +81,7 @@ namespace EvvaRo.Utilities
                     ret.AddRange(search.GetRange(0, searchlimit));
                     search.RemoveRange(0, searchlimit);
                     readcount = this.BlockingRead(read, 0, searchlimit);
+                    if (readcount == 0) throw new EndOfStreamException("The stream ended before " + delimiter + ".");
                     search.AddRange(new ArraySegment<byte>(read, 0, readcount));
                     index = 0;
                 }

@@ -127,6 +127,22 @@ namespace Tests{
 		}
 
 		[Fact]
+		public void AStreamThatEndsIsReportedAndReadAgain(){
+			Mjpeg mjpeg=Serve((ctx,n)=>{
+				if (n==0) Send(ctx,true,Jpeg(64,48),Jpeg(32,24));
+				else{
+					Send(ctx,true,Jpeg(16,12));
+					Thread.Sleep(Timeout.Infinite);
+				}
+			});
+			mjpeg.Start();
+			WaitFor(()=>frames.Count>=3);
+			mjpeg.Stop();
+			Assert.Equal(Sizes(64,48,32,24,16,12),frames);
+			Assert.IsType<EndOfStreamException>(Assert.Single(errors));
+		}
+
+		[Fact]
 		public void BasicAuthenticationNeedsTheCredential(){
 			string expected="Basic "+Convert.ToBase64String(Encoding.ASCII.GetBytes("user:secret"));
 			Action<HttpListenerContext,int> handle=(ctx,n)=>{
