@@ -22,7 +22,7 @@ namespace Tests{
 		}
 
 		/// <summary>
-		/// Serves each request on 127.0.0.1 with handle (the context and the request's number from 0) and returns a Mjpeg for it that records frames and errors
+		/// Serves each request on 127.0.0.1 with handle (the context and the request's number from 0) and returns a recording Mjpeg for it
 		/// </summary>
 		private Mjpeg Serve(Action<HttpListenerContext,int> handle,object state=null){
 			TcpListener free=new TcpListener(IPAddress.Loopback,0);
@@ -43,7 +43,13 @@ namespace Tests{
 					}){IsBackground=true}.Start();
 				}
 			}){IsBackground=true}.Start();
-			Mjpeg mjpeg=new Mjpeg(url,state);
+			return Record(new Mjpeg(url,state));
+		}
+
+		/// <summary>
+		/// Records the frames' sizes and the errors of mjpeg
+		/// </summary>
+		private Mjpeg Record(Mjpeg mjpeg){
 			mjpeg.ImageEvent+=(bmp,s)=>{ lock (frames) frames.Add(bmp.Size); };
 			mjpeg.ExceptionEvent+=(ex,s)=>{ lock (errors) errors.Add(ex); };
 			return mjpeg;
@@ -161,9 +167,8 @@ namespace Tests{
 			Assert.Empty(frames);
 
 			errors.Clear();
-			mjpeg=new Mjpeg(url);
+			mjpeg=Record(new Mjpeg(url));
 			mjpeg.Credential=new NetworkCredential("user","secret");
-			mjpeg.ImageEvent+=(bmp,s)=>{ lock (frames) frames.Add(bmp.Size); };
 			mjpeg.Start();
 			WaitFor(()=>frames.Count>0);
 			mjpeg.Stop();
