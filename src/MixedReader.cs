@@ -142,7 +142,7 @@ namespace EvvaRo.Utilities
                     case '\r':
                         done = true;
                         val = ReadByte();
-                        if (val != -1 && val != '\n') pushback.Add((byte)val);
+                        if (val != -1 && val != '\n') pushback.Insert(0, (byte)val);
                         break;
                     default:
                         ret.Append(Convert.ToChar(val));
