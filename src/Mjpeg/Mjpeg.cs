@@ -164,14 +164,14 @@ namespace EvvaRo.Utilities.Mjpeg{
 		}
 		private void StreamData(MixedReader stream, string boundary){
 			while (!finished){
-				string type=stream.ReadLine();
-				string length=stream.ReadLine();
-				string data=stream.ReadLine();
+				string boundaryLine=stream.ReadLine();
+				string typeHeader=stream.ReadLine();
+				string lengthHeader=stream.ReadLine();
 				byte[] buffer;
-				if (data!=""){//Length header is present
+				if (lengthHeader!=""){//Length header is present
 					stream.ReadLine();//Should be blank
-					int l=Convert.ToInt32(Regex.Match(data,@"\d+").Value);
-					buffer=ReadBlock(stream,l);
+					int length=Convert.ToInt32(Regex.Match(lengthHeader,@"\d+").Value);
+					buffer=ReadBlock(stream,length);
 				}
 				else{//No length header, read to boundary
 					buffer=stream.ReadToDelimiter(boundary);
